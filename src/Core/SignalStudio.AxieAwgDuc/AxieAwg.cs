@@ -81,4 +81,91 @@ namespace SignalStudio
         Trigger = 0,
         Event
     }
+
+    /// <summary>
+    /// Enum AxieAwgReferenceSource
+    /// </summary>
+    [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+    public enum AxieAwgReferenceSource
+    {
+        Internal = 0,
+        External,
+        AXIe,
+        MTrigIn
+    }
+
+    /// <summary>
+    /// Enum AxieAwgOutputRoute
+    /// </summary>
+    [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+    public enum AxieAwgOutputRoute
+    {
+        AC = 0,
+        DC,
+        Direct
+    }
+
+    /// <summary>
+    /// Enum AxieAwgDacFormat
+    /// </summary>
+    [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+    public enum AxieAwgDacFormat
+    {
+        DAC14b = 0,
+        DualNRZ,
+        Doublet,
+        NRZ,
+        RTZ
+    }
+
+    /// <summary>
+    /// Enum AxieAwgOutputMode
+    /// </summary>
+    [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+    public enum AxieAwgOutputMode
+    {
+        Dac = 0
+    }
+
+    /// <summary>
+    /// Enum AxieAwgSequenceMode
+    /// </summary>
+    [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+    public enum AxieAwgSequenceMode
+    {
+        Single = 0,
+        Arbitrary,
+        Sequence,
+        StepScenario
+    }
+
+    /// <summary>
+    /// Enum AxieAwgArmMode
+    /// </summary>
+    [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+    public enum AxieAwgArmMode
+    {
+        Auto = 0,
+        Armed
+    }
+
+    /// <summary>
+    /// Enum AxieAwgTriggerMode
+    /// </summary>
+    [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+    public enum AxieAwgTriggerMode
+    {
+        Auto = 0,
+        Continuous
+    }
+
+    /// <summary>
+    /// Enum AxieAwgChannelClockSource
+    /// </summary>
+    [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+    public enum AxieAwgChannelClockSource
+    {
+        Internal = 0,
+        External
+    }
 }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
-using System.Windows.Controls;
 using SignalStudio.Hardware.Capture;
 
 namespace SignalStudio.Hardware.Playback
@@ -22,7 +21,7 @@ namespace SignalStudio.Hardware.Playback
         /// </summary>
         public AxieAwgDucPlaybackModel()
         {
-            this.AxieAwgDucModelSetting = CreateModelSetting(x => x.AxieAwgDucModel).Init(new AxieAwgDucModel());
+            this.AxieAwgDucModelSetting = CreateModelSetting((AxieAwgDucPlaybackModel x) => x.AxieAwgDucModel).Init(new AxieAwgDucModel());
             this.Name = "AxieAwgDuc";
             this.DisplayName = "M8190A DUC";
             this.Sequence = 2;
@@ -389,12 +388,12 @@ namespace SignalStudio.Hardware.Playback
                     iqDownloader.Run(connection);
 
                     axieAwgDuc.UpdateModelToInstrument(this.AxieAwgDucModel);
-                    string cmd = string.Format(":INIT{0}:IMM", this.AxieAwgDucModel.OutputChannel == Channel.OUT1 ? 1 : 2);
+                    string cmd = string.Format(":INIT{0}:IMM", this.AxieAwgDucModel.OutputChannel == Channel.Channel1 ? 1 : 2);
                     axieAwgDuc.Send(cmd);
 
                     int runningChannel = axieAwgDuc.Query("STATus:OPER:RUN:CONDition?").ToInt32();
 
-                    return runningChannel == (this.AxieAwgDucModel.OutputChannel == Channel.OUT1 ? 1 : 2);
+                    return runningChannel == (this.AxieAwgDucModel.OutputChannel == Channel.Channel1 ? 1 : 2);
                 }
             }
         }
@@ -439,12 +438,12 @@ namespace SignalStudio.Hardware.Playback
                     iqDownloader.Run(connection);
 
                     axieAwgDuc.UpdateModelToInstrument(this.AxieAwgDucModel);
-                    string cmd = string.Format(":INIT{0}:IMM", this.AxieAwgDucModel.OutputChannel == Channel.OUT1 ? 1 : 2);
+                    string cmd = string.Format(":INIT{0}:IMM", this.AxieAwgDucModel.OutputChannel == Channel.Channel1 ? 1 : 2);
                     axieAwgDuc.Send(cmd);
 
                     int runningChannel = axieAwgDuc.Query("STATus:OPER:RUN:CONDition?").ToInt32();
 
-                    return runningChannel == (this.AxieAwgDucModel.OutputChannel == Channel.OUT1 ? 1 : 2);
+                    return runningChannel == (this.AxieAwgDucModel.OutputChannel == Channel.Channel1 ? 1 : 2);
                 }
             }
         }
@@ -459,7 +458,7 @@ namespace SignalStudio.Hardware.Playback
             SignalStudio.AxieAwgDuc axieAwgDuc = connection.Get<SignalStudio.AxieAwgDuc>();
             axieAwgDuc.UpdateModelToInstrument(this.AxieAwgDucModel);
             int runningChannel = axieAwgDuc.Query("STATus:OPER:RUN:CONDition?").ToInt32();
-            return runningChannel == (this.AxieAwgDucModel.OutputChannel == Channel.OUT1 ? 1 : 2);
+            return runningChannel == (this.AxieAwgDucModel.OutputChannel == Channel.Channel1 ? 1 : 2);
         }
 
         /// <summary>

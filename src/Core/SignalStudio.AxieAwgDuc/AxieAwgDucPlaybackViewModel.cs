@@ -1,5 +1,3 @@
-using System.Windows.Media.Animation;
-using System.Windows.Controls;
 using SignalStudio.Hardware.Playback;
 
 namespace SignalStudio.Hardware.Playback

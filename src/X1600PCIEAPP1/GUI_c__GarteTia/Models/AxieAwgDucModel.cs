@@ -25,7 +25,7 @@ namespace SignalStudio
         public DoubleSetting CarrierFrequencySetting = new DoubleSetting("CarrierFrequency").Text("Carrier Frequency", catBasic).DisplayIndex(1)
             .Init(1e9, 0, 12e9, 1).Converter<DoubleSetting>(new Frequency());
         public BoolSetting InstrumentCoupleStateSetting = new BoolSetting("InstrumentCoupleState").Text("Instrument Couple State", catBasic).DisplayIndex(10).Init(false).Visible(false).ReadOnly();
-        public EnumSetting<Channel> OutputChannelSetting = new EnumSetting<Channel>("OutputChannel").Text("Output Channel", catBasic).DisplayIndex(20).Init(Channel.Ch1);
+        public EnumSetting<Channel> OutputChannelSetting = new EnumSetting<Channel>("OutputChannel").Text("Output Channel", catBasic).DisplayIndex(20).Init(Channel.Channel1);
         public Int32Setting OversamplingRatioSetting = new Int32Setting("OversamplingRatio").Text("OSR for AWG", catBasic).DisplayIndex(30).Init(80,1,500);
         public DoubleSetting BasebandSampleRateSetting = new DoubleSetting("BasebandSampleRate").Text("Baseband Sample Rate", catBasic).DisplayIndex(40).Converter<DoubleSetting>(new Frequency<Digit.D0>()).Init(400e6, 21e6, 2.4e9).ReadOnly();
         public EnumSetting<AxieAwgInterpolatedMode> InterpolatedModeSetting = new EnumSetting<AxieAwgInterpolatedMode>("InterpolatedMode").Text("Interpolated Mode", catBasic).DisplayIndex(50).Init(AxieAwgInterpolatedMode.INTx3).Visible();

@@ -1,4 +1,3 @@
-using SignalStudio.Driver.DPD;
 using System;
 using System.ComponentModel.Composition;
 using System.IO;
