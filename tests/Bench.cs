@@ -1,17 +1,14 @@
 namespace SignalStudio.Tests
 {
     using System;
-    using System.ComponentModel.Composition;
     using System.ComponentModel.Composition.Hosting;
     using System.Linq;
     using M8190A;
-    using SignalStudio.Engine;
     using SignalStudio.Hardware.Playback;
     using Xunit;
 
     /// <summary>
-    /// The host's part, as the example does it: the plug-in composed with MEF under an application
-    /// that holds the services, addressed to an instrument stand-in on a free loopback port.
+    /// The plug-in loaded as the example host loads it, addressed to an instrument stand-in on a free loopback port.
     /// </summary>
     internal sealed class Bench : IDisposable
     {
@@ -20,14 +17,8 @@ namespace SignalStudio.Tests
             this.Instrument = new M8190AServer(0, options, firmware);
             this.Instrument.Start();
             this.Container = new CompositionContainer(new AssemblyCatalog(typeof(AxieAwgDuc).Assembly));
-            InstrumentService service = new InstrumentService();
-            this.Container.ComposeParts(service);
             this.App = new ApplicationBase();
-            this.App.AddService(service);
-            this.App.AddService(new ExportServiceBase());
-            this.App.AddService(new WaveformReader());
-            this.Playback = (AxieAwgDucPlaybackModel)this.Container.GetExportedValues<PlaybackModel>().Single(x => x.Name == "AxieAwgDuc");
-            this.Playback.Parent = this.App;
+            this.Playback = Example.Program.LoadPlugin(this.Container, this.App);
             this.Model.Address = this.Instrument.Address;
             if (connect)
             {

@@ -1,8 +1,5 @@
 namespace SignalStudio.Tests
 {
-    using System;
-    using System.Linq;
-    using M8190A;
     using Xunit;
 
     public class ConnectTests
@@ -24,6 +21,32 @@ namespace SignalStudio.Tests
 
                 Assert.False(bench.Playback.IsConnected);
                 Assert.False(bench.Model.Driver.IsConnected());
+            }
+        }
+
+        [Fact]
+        public void RefusesInstrumentsThatLackAnOptionOrFirmwareAndIgnoresAnEmptyAddress()
+        {
+            using (Bench noDuc = new Bench(options: "002,02G,14B,AMP", connect: false))
+            {
+                Assert.Equal("No DUC option", Assert.Throws<InvalidInstrumentException>(() => noDuc.Playback.Connect()).Message);
+            }
+
+            using (Bench noMemory = new Bench(options: "002,DUC,14B,AMP", connect: false))
+            {
+                Assert.Contains("02G", Assert.Throws<InvalidInstrumentException>(() => noMemory.Playback.Connect()).Message);
+            }
+
+            using (Bench oldFirmware = new Bench(firmware: "5.0.12.0", connect: false))
+            {
+                Assert.Contains("5.1.0.0", Assert.Throws<InvalidInstrumentException>(() => oldFirmware.Playback.Connect()).Message);
+            }
+
+            using (Bench noAddress = new Bench(connect: false))
+            {
+                noAddress.Model.Address = string.Empty;
+                Assert.False(noAddress.Playback.Connect());
+                Assert.False(noAddress.Playback.IsConnected);
             }
         }
     }

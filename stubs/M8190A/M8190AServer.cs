@@ -346,6 +346,7 @@ namespace M8190A
             using (client)
             using (Stream stream = new BufferedStream(client.GetStream()))
             {
+                Stream output = client.GetStream();
                 try
                 {
                     StringBuilder message = new StringBuilder();
@@ -370,8 +371,7 @@ namespace M8190A
                             if (answer != null)
                             {
                                 byte[] bytes = Encoding.ASCII.GetBytes(answer + "\n");
-                                stream.Write(bytes, 0, bytes.Length);
-                                stream.Flush();
+                                output.Write(bytes, 0, bytes.Length);
                             }
 
                             message.Clear();
