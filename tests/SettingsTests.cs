@@ -69,9 +69,9 @@ namespace SignalStudio.Tests
                 using (Connection connection = bench.Playback.Build(null))
                 {
                     bench.Playback.SendVoltage(connection);
+                    Assert.Equal(0.6, connection.Get<AxieAwgDuc>().DacVoltage);
                 }
 
-                Assert.Equal("0.6", bench.Instrument.Execute(":DAC2:VOLT:AMPL?"));
                 Assert.Equal("0.5", bench.Instrument.Execute(":DC2:VOLT:AMPL?"));
                 Assert.Equal("0.5", bench.Instrument.Execute(":DAC1:VOLT:AMPL?"));
             }
