@@ -140,7 +140,7 @@ namespace SignalStudio
     /// </summary>
     public abstract class Instrument : IDisposable, ICloneable
     {
-        private readonly bool ownsResource;
+        private readonly HardwareResource ownResource;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="Instrument"/> class; no I/O until it connects.
@@ -149,7 +149,7 @@ namespace SignalStudio
         protected Instrument(string address)
             : this(new HardwareResource(address))
         {
-            this.ownsResource = true;
+            this.ownResource = this.HardwareResource;
         }
 
         /// <summary>
@@ -396,11 +396,11 @@ namespace SignalStudio
         }
 
         /// <summary>
-        /// Closes the session unless the resource is shared.
+        /// Closes the session of the resource the driver made for itself; a shared resource's stays open.
         /// </summary>
         public void Dispose()
         {
-            if (this.ownsResource)
+            if (this.HardwareResource == this.ownResource)
             {
                 this.Close();
             }
