@@ -107,7 +107,7 @@ namespace M8190A
                         new Thread(() => this.Serve(client)) { IsBackground = true }.Start();
                     }
                 }
-                catch (SocketException)
+                catch (Exception exception) when (exception is SocketException || exception is InvalidOperationException)
                 {
                     // Stopped.
                 }
