@@ -44,12 +44,20 @@ namespace SignalStudio.Tests
                 item.Initialize();
 
                 new AxieAwgFileDownloader().Download(driver, item);
+                Assert.True(item.Download(driver, new AxieAwgFileDownloader()));
                 driver.UpdateModelToInstrument(bench.Model);
 
                 Assert.Equal(waveform.OutputFileName, item.PCFileName);
                 Assert.Contains("\"Queued.bin,,600\"", bench.Instrument.Execute("MMEM:CAT?"));
                 Assert.Equal("1,150", bench.Instrument.Execute("TRAC1:CAT?"));
                 Assert.Equal("1", bench.Instrument.Execute("STAT:OPER:RUN:COND?"));
+
+                SmallWaveform64 plain = new SmallWaveform64(Bench.Tone(150)) { WaveformName = "Plain" };
+                plain.MarkerBits[0][0] = 1;
+                AxieAwgWaveformDownloadItem plainItem = new AxieAwgWaveformDownloadItem(plain);
+                plainItem.Initialize();
+                Assert.True(plainItem.Download(driver, new AxieAwgFileDownloader()));
+                Assert.StartsWith("'MKR1:PLAIN',", bench.Instrument.Execute(":MEM:DATA?"));
 
                 Assert.Throws<ArgumentNullException>(() => new AxieAwgFileDownloader().Download(driver, null));
                 AxieAwgWaveformDownloadItem unnamed = new AxieAwgWaveformDownloadItem(new SmallWaveform64(Bench.Tone(100)));

@@ -414,7 +414,7 @@ namespace SignalStudio.Hardware.Playback
                     return false;
                 }
 
-                var connection = this.Build(null);
+                using (var connection = this.Build(null))
                 {
                     var axieAwgDuc = connection.Get<SignalStudio.AxieAwgDuc>();
 

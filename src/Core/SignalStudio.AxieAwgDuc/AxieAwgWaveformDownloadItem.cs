@@ -87,6 +87,12 @@ namespace SignalStudio
                     {
                         axieAwgDuc.Download(waveform.OutputFileName, this.InstrumentFileName);
                     }
+
+                    isSucceed = true;
+                }
+                else
+                {
+                    isSucceed = this.DownloadWaveform(axieAwgDuc, downloader) && this.DownloadMarkers(axieAwgDuc, downloader);
                 }
             }
             catch (Exception ex)
@@ -112,6 +118,7 @@ namespace SignalStudio
             //// Multiply (1/peak) to avoid instant power much higher than the AWG output and leave some margin.
             double resetScalingParameter = waveform.ExtraScaling / waveform.PeakValue;
 
+            lastReportPercentage = 0;
             bool isFirstLoop = true;
             long writtenByteCount = 0;
             Int16Sample int16Sample = new Int16Sample();
