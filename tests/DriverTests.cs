@@ -57,7 +57,7 @@ namespace SignalStudio.Tests
                 AxieAwgWaveformDownloadItem plainItem = new AxieAwgWaveformDownloadItem(plain);
                 plainItem.Initialize();
                 Assert.True(plainItem.Download(driver, new AxieAwgFileDownloader()));
-                Assert.StartsWith("'MKR1:PLAIN',", bench.Instrument.Execute(":MEM:DATA?"));
+                Assert.StartsWith("'MKR1:PLAIN',", driver.Query(":MEM:DATA?"));
 
                 Assert.Throws<ArgumentNullException>(() => new AxieAwgFileDownloader().Download(driver, null));
                 AxieAwgWaveformDownloadItem unnamed = new AxieAwgWaveformDownloadItem(new SmallWaveform64(Bench.Tone(100)));
