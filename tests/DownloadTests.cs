@@ -1,6 +1,7 @@
 namespace SignalStudio.Tests
 {
     using System;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Xml.Linq;
@@ -13,12 +14,20 @@ namespace SignalStudio.Tests
         [Fact]
         public void DownloadsIqArrayAndPlaysIt()
         {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator = ".";
             using (Bench bench = new Bench())
             {
                 bench.Model.OversamplingRatio = 20;
                 bench.Playback.Couple(bench.Model.OversamplingRatioSetting);
+                bench.Model.CarrierFrequency = 100000000.5;
 
                 Assert.True(bench.Playback.Download(Bench.Tone(200), "ArrayTone"));
+                Assert.Equal("100000000.5,0", bench.Instrument.Execute(":CARR1:FREQ?"));
+                Assert.Equal(100000000.5, ((AxieAwgDuc)bench.Model.Driver).CarrierFrequency);
+                CultureInfo.CurrentCulture = culture;
 
                 Assert.Contains("\"ArrayTone.bin,,16000\"", bench.Instrument.Execute("MMEM:CAT?"));
                 Assert.Equal("1,4000", bench.Instrument.Execute("TRAC1:CAT?"));

@@ -40,6 +40,8 @@ namespace SignalStudio.Tests
                 bench.Playback.Couple(bench.Model.InterpolatedModeSetting);
                 Assert.Equal(2.4e9, bench.Model.InternalSampleFrequency);
                 Assert.Equal(2, bench.Model.InterpolatedModeSetting.ValidValueList.Count);
+                bench.Playback.Couple(bench.Model.OversamplingRatioSetting);
+                Assert.Equal(new[] { AxieAwgInterpolatedMode.INTx12, AxieAwgInterpolatedMode.INTx24, AxieAwgInterpolatedMode.INTx48 }, bench.Model.InterpolatedModeSetting.ValidValueList);
 
                 bench.Model.OversamplingRatio = 1;
                 bench.Playback.Couple(bench.Model.OversamplingRatioSetting);

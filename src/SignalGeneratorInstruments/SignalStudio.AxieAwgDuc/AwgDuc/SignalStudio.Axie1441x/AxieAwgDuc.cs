@@ -922,12 +922,12 @@ namespace SignalStudio
                 if (this.channel == Channel.Channel1)
                 {
                     result = this.Query(":CARR1:FREQ?").Split(',');
-                    return Convert.ToDouble(result[0]) + Convert.ToDouble(result[1]);
+                    return Convert.ToDouble(result[0], CultureInfo.InvariantCulture) + Convert.ToDouble(result[1], CultureInfo.InvariantCulture);
                 }
                 else
                 {
                     result = this.Query(":CARR2:FREQ?").Split(',');
-                    return Convert.ToDouble(result[0]) + Convert.ToDouble(result[1]);
+                    return Convert.ToDouble(result[0], CultureInfo.InvariantCulture) + Convert.ToDouble(result[1], CultureInfo.InvariantCulture);
                 }
             }
 
@@ -937,7 +937,7 @@ namespace SignalStudio
                 double carrier2 = 0;
                 carrier1 = value;
                 carrier2 = 0;
-                string command = "FREQ " + carrier1.ToString() + ", " + carrier2.ToString();
+                string command = "FREQ " + carrier1.ToString(CultureInfo.InvariantCulture) + ", " + carrier2.ToString(CultureInfo.InvariantCulture);
                 if (this.channel == Channel.Channel1)
                 {
                     this.Send(":CARR1:" + command);
@@ -1496,7 +1496,7 @@ namespace SignalStudio
                     }
                 }
 
-                axieAwgDucModel.InterpolatedModeSetting.ValidValues(validIoversamplingsWithLimitedBw.ToArray());
+                axieAwgDucModel.InterpolatedModeSetting.ValidValues((axieAwgDucModel.WaveformBandwidth != 0 ? validIoversamplingsWithLimitedBw : validIoversamplings).ToArray());
             }
 
             // calculate sample clock attribute
