@@ -139,7 +139,7 @@ namespace SignalStudio
 
             this.Ranges.QueryAndClip(axieAwgDucModel.DacVoltageSetting, this, ":DAC1:VOLT:AMPL");
             this.Ranges.QueryAndClip(axieAwgDucModel.DacVoltageOffsetSetting, this, ":DAC1:VOLT:OFFS");
-            this.Ranges.QueryAndClip(axieAwgDucModel.OutputDiffrencialOffsetSetting, this, ":OUTP:DIOF");
+            this.Ranges.QueryAndClip(axieAwgDucModel.OutputDiffOffsetSetting, this, ":OUTP:DIOF");
             this.Ranges.QueryAndClip(axieAwgDucModel.InternalSampleFrequencySetting, this, ":FREQuency:RASTer");
             this.Ranges.QueryAndClip(axieAwgDucModel.ReferenceFrequencySetting, this, ":ROSC:FREQ");            
    

@@ -38,7 +38,7 @@ namespace SignalStudio
         public BoolSetting OutputStateSetting = new BoolSetting("OutputState").Text("Output State", catArb).DisplayIndex(20).Init(true);
 
         public EnumSetting<AxieAwgDacFormat> DacFormatSetting = new EnumSetting<AxieAwgDacFormat>("DacFormat").Text("DAC Format", catArb).DisplayIndex(40).Init(AxieAwgDacFormat.DAC14b);
-        public DoubleSetting OutputDiffrencialOffsetSetting = new DoubleSetting("OutputDiffOffset").Text("Differential Offset", catArb).DisplayIndex(70).Init(0, -8949, 7374, 1).Visible(false);
+        public DoubleSetting OutputDiffOffsetSetting = new DoubleSetting("OutputDiffOffset").Text("Differential Offset", catArb).DisplayIndex(70).Init(0, -8949, 7374, 1).Visible(false);
         public EnumSetting<AxieAwgOutputMode> OutputModeSetting = new EnumSetting<AxieAwgOutputMode>("OutputMode").Text("Output Mode", catArb).DisplayIndex(110).Init(AxieAwgOutputMode.Dac).ReadOnly().Visible(false);
         public DoubleSetting ACVoltageSetting = new DoubleSetting("ACVoltage").Text("Amplitude", catArb).DisplayIndex(50).Init(1.5, 0.2, 2).Converter<DoubleSetting>(new Voltage<Digit.D3>());
         public DoubleSetting DCVoltageSetting = new DoubleSetting("DCVoltage").Text("Amplitude", catArb).DisplayIndex(50).Init(0.8, 0.15, 1).Converter<DoubleSetting>(new Voltage<Digit.D3>());
@@ -59,7 +59,7 @@ namespace SignalStudio
 
         public DoubleSetting MarkerSyncVoltageAmplitudeSetting = new DoubleSetting("MarkerSyncVoltageAmplitude").Text("Sync Marker AMPL", catAux).DisplayIndex(20).Converter<DoubleSetting>(new Voltage<Digit.D3>()).Init(1.3, 0, 1.3, 10e-3).Visible(false);
         public DoubleSetting MarkerSyncVoltageOffsetSetting = new DoubleSetting("MarkerSyncVoltageOffset").Text("Sync Marker Offset", catAux).DisplayIndex(20).Converter<DoubleSetting>(new Voltage<Digit.D3>()).Init(0.25, 0.15, 1.1, 10e-3).Visible(false);
-        public DoubleSetting Marker1SampleVoltageAmplitudeSetting = new DoubleSetting("MarkerSampleVoltageAmplitude").Text("Sample Marker AMPL", catAux).DisplayIndex(20).Converter<DoubleSetting>(new Voltage<Digit.D3>()).Init(1.5, 0, 1.5, 10e-3).Visible(false);
+        public DoubleSetting MarkerSampleVoltageAmplitudeSetting = new DoubleSetting("MarkerSampleVoltageAmplitude").Text("Sample Marker AMPL", catAux).DisplayIndex(20).Converter<DoubleSetting>(new Voltage<Digit.D3>()).Init(1.5, 0, 1.5, 10e-3).Visible(false);
         public DoubleSetting MarkerSampleVoltageOffsetSetting = new DoubleSetting("MarkerSampleVoltageOffset").Text("Sample Marker Offset", catAux).DisplayIndex(20).Converter<DoubleSetting>(new Voltage<Digit.D3>()).Init(0.95, 0.3, 1.6, 10e-3).Visible(false);
         #endregion
 
@@ -84,7 +84,7 @@ namespace SignalStudio
         public bool OutputState { get { return OutputStateSetting.Value; } set { OutputStateSetting.Value = value; } }
 
         public AxieAwgDacFormat DacFormat { get { return DacFormatSetting.Value; } set { DacFormatSetting.Value = value; } }
-        public double OutputDiffOffset { get { return OutputDiffrencialOffsetSetting.Value; } set { OutputDiffrencialOffsetSetting.Value = value; } }
+        public double OutputDiffOffset { get { return OutputDiffOffsetSetting.Value; } set { OutputDiffOffsetSetting.Value = value; } }
         public AxieAwgOutputMode OutputMode { get { return OutputModeSetting.Value; } set { OutputModeSetting.Value = value; } }
         public double ACVoltage { get { return ACVoltageSetting.Value; } set { ACVoltageSetting.Value = value; } }
         public double DCVoltage { get { return DCVoltageSetting.Value; } set { DCVoltageSetting.Value = value; } }
@@ -109,7 +109,7 @@ namespace SignalStudio
         #region -- Aux Control--
         public double MarkerSyncVoltageAmplitude { get { return MarkerSyncVoltageAmplitudeSetting.Value; } set { MarkerSyncVoltageAmplitudeSetting.Value = value; } }
         public double MarkerSyncVoltageOffset { get { return MarkerSyncVoltageOffsetSetting.Value; } set { MarkerSyncVoltageOffsetSetting.Value = value; } }
-        public double MarkerSampleVoltageAmplitude { get { return Marker1SampleVoltageAmplitudeSetting.Value; } set { Marker1SampleVoltageAmplitudeSetting.Value = value; } }
+        public double MarkerSampleVoltageAmplitude { get { return MarkerSampleVoltageAmplitudeSetting.Value; } set { MarkerSampleVoltageAmplitudeSetting.Value = value; } }
         public double MarkerSampleVoltageOffset { get { return MarkerSampleVoltageOffsetSetting.Value; } set { MarkerSampleVoltageOffsetSetting.Value = value; } }
         #endregion
 
