@@ -31,8 +31,8 @@ namespace SignalStudio
         {
         }
 
-        private string referencen_name= "";
-        private string file_name = "";
+        private string instrumentFileName = "";
+        private string pcFileName = "";
 
         /// <summary>
         /// Initializes a new instance of the AxieAwgDuc class.
@@ -198,7 +198,7 @@ namespace SignalStudio
             get
             {
                 string model = this.GetModel();
-                return GetInstrumentModelNumber2(model);
+                return GetInstrumentModelNumber(model);
             }
 
             set
@@ -206,7 +206,7 @@ namespace SignalStudio
             }
         }
 
-        private InstrumentModelNumber GetInstrumentModelNumber2(string model)
+        private InstrumentModelNumber GetInstrumentModelNumber(string model)
         {
             if (string.IsNullOrEmpty(model))
             {
@@ -1175,28 +1175,28 @@ namespace SignalStudio
             }
         }
 
-        private void importIQ(string referenceName, string fileName)
+        private void ImportIQ(string referenceName, string fileName)
         {
             //import iq
             using (Stream stream = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                string file_name = Path.GetFileName(this.file_name);
+                string waveformFileName = Path.GetFileName(this.pcFileName);
 
                 try
                 {
-                    AxieAwgDownload(this.CurrentSession(), stream, file_name);
-                    AxieAwgSelectWaveform(file_name);
+                    AxieAwgDownload(this.CurrentSession(), stream, waveformFileName);
+                    AxieAwgSelectWaveform(waveformFileName);
                 }
                 catch (Exception e)
                 {
                     Log.Warning(e.Message);
-                    string add_time = DateTime.Today.ToString();
-                    int n = add_time.IndexOf(" ");
-                    add_time = add_time.Substring(n).Replace(":", "").Replace(" ", "").ToString();
-                    file_name = file_name + add_time;
+                    string timeSuffix = DateTime.Today.ToString();
+                    int n = timeSuffix.IndexOf(" ");
+                    timeSuffix = timeSuffix.Substring(n).Replace(":", "").Replace(" ", "").ToString();
+                    waveformFileName = waveformFileName + timeSuffix;
                     stream.Position = 0;
-                    AxieAwgDownload(this.CurrentSession(), stream, file_name);
-                    AxieAwgSelectWaveform(file_name);
+                    AxieAwgDownload(this.CurrentSession(), stream, waveformFileName);
+                    AxieAwgSelectWaveform(waveformFileName);
                 }
             }
             {
@@ -1299,7 +1299,7 @@ namespace SignalStudio
             this.CarrierFrequency = axieAwgDucModel.CarrierFrequency;
             this.InternalSampleFrequency = axieAwgDucModel.InternalSampleFrequency;
 
-            importIQ(referencen_name, file_name);
+            ImportIQ(this.instrumentFileName, this.pcFileName);
 
             instrument.MarkerSampleVoltageAmplitude = axieAwgDucModel.MarkerSampleVoltageAmplitude;
             instrument.MarkerSampleVoltageOffset = axieAwgDucModel.MarkerSampleVoltageOffset;
@@ -1319,10 +1319,10 @@ namespace SignalStudio
             Thread.Sleep(500);           
             
             instrument.Send(channel == Channel.Channel1 ? ":INIT:IMM1" : ":INIT:IMM2");
-            string queryerror = instrument.Query(":SYST:ERR?");
-            if (!queryerror.Contains("No error"))
+            string systemError = instrument.Query(":SYST:ERR?");
+            if (!systemError.Contains("No error"))
             {
-                throw new Exception(queryerror);
+                throw new Exception(systemError);
             }
             Thread.Sleep(300);
             int errorQueryValue = (int)instrument.QueryNumber(":STATus:QUEStionable:FREQuency:CONDition?");
@@ -1542,8 +1542,8 @@ namespace SignalStudio
         public override void Download(string pcFileName, string instrumentFileName)
         {
             this.Send(this.channel == Channel.Channel1 ? "TRACe1:DELete:ALL" : "TRACe2:DELete:ALL");
-            referencen_name = instrumentFileName;
-            file_name = pcFileName;
+            this.instrumentFileName = instrumentFileName;
+            this.pcFileName = pcFileName;
         }
 
         private void RemoveAxieAwgFiles(InstrumentIOSession session, string instFile, string instPath)
@@ -1591,17 +1591,17 @@ namespace SignalStudio
             do
             {
                 long remaining = stream.Length - stream.Position;
-                var b = (buffer.Length <= remaining) ? buffer : new byte[remaining];
+                var chunk = (buffer.Length <= remaining) ? buffer : new byte[remaining];
 
-                stream.Read(b, 0, b.Length);
+                stream.Read(chunk, 0, chunk.Length);
 
                 if (isFirstChunk)
                 {
-                    session.WriteManyBlocksStart(command, b, (int)stream.Length);
+                    session.WriteManyBlocksStart(command, chunk, (int)stream.Length);
                 }
                 else
                 {
-                    session.WriteManyBlocks(b);
+                    session.WriteManyBlocks(chunk);
                 }
 
                 isFirstChunk = false;
@@ -1633,10 +1633,10 @@ namespace SignalStudio
             }
 
 
-            var t = this.Query("SYST:ERR?");
-            if (!t.Contains("No error"))
+            var systemError = this.Query("SYST:ERR?");
+            if (!systemError.Contains("No error"))
             {
-                throw new Exception(string.Format("Failed to play the waveform on {0}. {1}", "M8190A", t));
+                throw new Exception(string.Format("Failed to play the waveform on {0}. {1}", "M8190A", systemError));
             }
 
             this.Abort();

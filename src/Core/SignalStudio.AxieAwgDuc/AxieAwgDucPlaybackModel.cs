@@ -418,8 +418,8 @@ namespace SignalStudio.Hardware.Playback
                 {
                     var axieAwgDuc = connection.Get<SignalStudio.AxieAwgDuc>();
 
-                    var p = reader.GetType().GetProperties(System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(x => x.PropertyType == typeof(string));
-                    p.SetValue(reader, pcFileName, null);
+                    var fileNameProperty = reader.GetType().GetProperties(System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(x => x.PropertyType == typeof(string));
+                    fileNameProperty.SetValue(reader, pcFileName, null);
 
                     reader.Run(null);
 

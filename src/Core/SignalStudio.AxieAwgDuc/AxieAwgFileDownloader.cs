@@ -11,11 +11,11 @@ namespace SignalStudio
         /// Main function for file downloading.
         /// Do file transfering and waveform creation.
         /// </summary>
-        /// <param name="axieAwgDucTemp">target instrument.</param>
+        /// <param name="signalGenerator">target instrument.</param>
         /// <param name="item">target file info.</param>
-        public override void Download(SignalGenerator axieAwgDucTemp, DownloadItem item)
+        public override void Download(SignalGenerator signalGenerator, DownloadItem item)
         {
-            var axieAwgDuc = axieAwgDucTemp as AxieAwgDuc;
+            var axieAwgDuc = signalGenerator as AxieAwgDuc;
             var axieAwgDucDownloadItem = item as AxieAwgWaveformDownloadItem;
 
             if (item == null)

@@ -48,14 +48,14 @@ namespace SignalStudio
         /// <summary>
         /// Downloads the specified signal generator.
         /// </summary>
-        /// <param name="axieAwgDucTemp">The connected signal generator.</param>
+        /// <param name="signalGenerator">The connected signal generator.</param>
         /// <param name="downloader">The downloader.</param>
         /// <returns>True if succeed; else false.</returns>
         public override bool Download(
-            SignalGenerator axieAwgDucTemp,
+            SignalGenerator signalGenerator,
             FileDownloader downloader)
         {
-            AxieAwgDuc axieAwgDuc = axieAwgDucTemp as AxieAwgDuc;
+            AxieAwgDuc axieAwgDuc = signalGenerator as AxieAwgDuc;
 
             if (this.waveform.PeakValue <= 0)
             {
@@ -215,8 +215,8 @@ namespace SignalStudio
                     if (reportPercentage - lastReportPercentage > 0.05)
                     {
                         lastReportPercentage = reportPercentage;
-                        DownloadProgressReportEventArgs ee = new DownloadProgressReportEventArgs(reportPercentage);
-                        if (!downloader.OnDownloadProgressReport(this, ee))
+                        DownloadProgressReportEventArgs downloadProgressReportEventArgs = new DownloadProgressReportEventArgs(reportPercentage);
+                        if (!downloader.OnDownloadProgressReport(this, downloadProgressReportEventArgs))
                         {
                             downloader.CurrentDownloadCanceled = true;
                             isSucceed = false;
