@@ -521,8 +521,7 @@ namespace SignalStudio
         {
             get
             {
-                string result = "";
-                result = this.Query(this.channel == Channel.Channel1 ? ":TRAC1:DWID?" : ":TRAC2:DWID?");
+                string result = this.Query(this.channel == Channel.Channel1 ? ":TRAC1:DWID?" : ":TRAC2:DWID?");
                 if (result.ToUpper().StartsWith("INTX3"))
                 {
                     return AxieAwgInterpolatedMode.INTx3;
@@ -933,10 +932,8 @@ namespace SignalStudio
 
             set
             {
-                double carrier1 = 0;
+                double carrier1 = value;
                 double carrier2 = 0;
-                carrier1 = value;
-                carrier2 = 0;
                 string command = "FREQ " + carrier1.ToString(CultureInfo.InvariantCulture) + ", " + carrier2.ToString(CultureInfo.InvariantCulture);
                 if (this.channel == Channel.Channel1)
                 {
@@ -1192,7 +1189,7 @@ namespace SignalStudio
                     Log.Warning(e.Message);
                     string timeSuffix = DateTime.Today.ToString();
                     int n = timeSuffix.IndexOf(" ");
-                    timeSuffix = timeSuffix.Substring(n).Replace(":", "").Replace(" ", "").ToString();
+                    timeSuffix = timeSuffix.Substring(n).Replace(":", "").Replace(" ", "");
                     waveformFileName = waveformFileName + timeSuffix;
                     stream.Position = 0;
                     AxieAwgDownload(this.CurrentSession(), stream, waveformFileName);
@@ -1231,8 +1228,6 @@ namespace SignalStudio
             {
                 this.HardwareResource.UpdateConnection(this);
             }
-            AxieAwgDuc instrument = this;
-
             bool isAxieAwg = ModelNumberInfo.IsAxieAwg(this.HardwareResource.ModelNumber);
 
             if (!isAxieAwg)
@@ -1240,14 +1235,14 @@ namespace SignalStudio
                 return;
             }
 
-            instrument.Abort();
+            this.Abort();
 
             this.FrequencyRasterSource1 = AxieAwgChannelClockSource.Internal;
             this.FrequencyRasterSource2 = AxieAwgChannelClockSource.Internal;
 
             if (axieAwgDucModel.OutputState)
             {
-                instrument.OutputState = false;
+                this.OutputState = false;
             }
 
             if (axieAwgDucModel.OutputRoute == AxieAwgOutputRoute.DC && axieAwgDucModel.ComplementOutputState)
@@ -1301,16 +1296,16 @@ namespace SignalStudio
 
             ImportIQ(this.instrumentFileName, this.pcFileName);
 
-            instrument.MarkerSampleVoltageAmplitude = axieAwgDucModel.MarkerSampleVoltageAmplitude;
-            instrument.MarkerSampleVoltageOffset = axieAwgDucModel.MarkerSampleVoltageOffset;
-            instrument.MarkerSyncVoltageAmplitude = axieAwgDucModel.MarkerSyncVoltageAmplitude;
-            instrument.MarkerSyncVoltageOffset = axieAwgDucModel.MarkerSyncVoltageOffset;            
+            this.MarkerSampleVoltageAmplitude = axieAwgDucModel.MarkerSampleVoltageAmplitude;
+            this.MarkerSampleVoltageOffset = axieAwgDucModel.MarkerSampleVoltageOffset;
+            this.MarkerSyncVoltageAmplitude = axieAwgDucModel.MarkerSyncVoltageAmplitude;
+            this.MarkerSyncVoltageOffset = axieAwgDucModel.MarkerSyncVoltageOffset;            
             
-            instrument.FunctionMode = axieAwgDucModel.StatusControlSequenceMode;
-            instrument.ArmingMode = axieAwgDucModel.StatusControlArmMode;
-            instrument.ContinuousMode = axieAwgDucModel.StatusControlTriggerMode == AxieAwgTriggerMode.Continuous;
+            this.FunctionMode = axieAwgDucModel.StatusControlSequenceMode;
+            this.ArmingMode = axieAwgDucModel.StatusControlArmMode;
+            this.ContinuousMode = axieAwgDucModel.StatusControlTriggerMode == AxieAwgTriggerMode.Continuous;
             
-            instrument.OutputState = axieAwgDucModel.OutputState;
+            this.OutputState = axieAwgDucModel.OutputState;
             if (axieAwgDucModel.OutputRoute == AxieAwgOutputRoute.DC)
             {
                 this.ComplementOutputState = axieAwgDucModel.ComplementOutputState;
@@ -1318,14 +1313,14 @@ namespace SignalStudio
             
             Thread.Sleep(500);           
             
-            instrument.Send(channel == Channel.Channel1 ? ":INIT:IMM1" : ":INIT:IMM2");
-            string systemError = instrument.Query(":SYST:ERR?");
+            this.Send(channel == Channel.Channel1 ? ":INIT:IMM1" : ":INIT:IMM2");
+            string systemError = this.Query(":SYST:ERR?");
             if (!systemError.Contains("No error"))
             {
                 throw new Exception(systemError);
             }
             Thread.Sleep(300);
-            int errorQueryValue = (int)instrument.QueryNumber(":STATus:QUEStionable:FREQuency:CONDition?");
+            int errorQueryValue = (int)this.QueryNumber(":STATus:QUEStionable:FREQuency:CONDition?");
             switch (errorQueryValue)
             {
                 case 1: throw new Exception ("Output 1 signal is invalid");
@@ -1333,8 +1328,7 @@ namespace SignalStudio
                 case 3: throw new Exception ("Both Output 1 signal and Output 2 signal are invalid, or reference signal invalid/unlocked");
             }
 
-            errorQueryValue = 0;
-            errorQueryValue = (int)instrument.QueryNumber(":STATus:QUEStionable:VOLTage?");
+            errorQueryValue = (int)this.QueryNumber(":STATus:QUEStionable:VOLTage?");
             switch (errorQueryValue)
             {
                 case 1: Log.Warning("Output 1 has been switched off (to protect itself)"); break;
