@@ -34,13 +34,12 @@ namespace SignalStudio.Hardware.Playback
             SignalStudio.AxieAwgDuc axieAwgDuc = connection.Get<SignalStudio.AxieAwgDuc>();
             axieAwgDuc.OutputChannel = ducChannel;
 
-            SmallWaveform64 swState = OversampleWaveform(this.Waveform, this.axieAwgOsr);
-            if (swState.Length % 2 != 0)
+            SmallWaveform64 sw = OversampleWaveform(this.Waveform, this.axieAwgOsr);
+            if (sw.Length % 2 != 0)
             {
                 throw new InvalidOperationException("The oversampled waveform length should be even for AXIe AWG.");
             }
 
-            SmallWaveform64 sw = swState;
             if (this.MirrorSpectrumEnabled)
             {
                 throw new NotSupportedException("Mirror spectrum is not supported.");

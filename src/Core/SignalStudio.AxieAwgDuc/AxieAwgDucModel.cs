@@ -144,10 +144,9 @@ namespace SignalStudio
             {
                 using (var transaction = BeginEdit(System.Reflection.MethodBase.GetCurrentMethod(), instrument))
                 {
-                    using (var temp = new AxieAwgDuc(base.CurrentResource))
+                    using (var driver = new AxieAwgDuc(base.CurrentResource))
                     {
-                        instrument = temp;
-                        DoConnect(instrument);
+                        DoConnect(driver);
                     }
                 }
             }
@@ -174,7 +173,7 @@ namespace SignalStudio
             }
 
             //Attach application log to the session.
-            NullChecks.Do(instrument.CurrentSession(), x => x.Log = Extensions.Get<Log>(Extensions.Ancestor<ApplicationBase>(this)));
+            NullChecks.Do(instrument.CurrentSession(), x => x.Log = this.Ancestor<ApplicationBase>().Get<Log>());
 
             //First update resource slot.
             instrument.HardwareResource.UpdateConnection(instrument);
@@ -203,9 +202,7 @@ namespace SignalStudio
                             Driver = matching.Clone() as Instrument;
 
 
-                        var channel = OutputChannel;
-
-                        Driver.Connect(instrument.HardwareResource, channel);
+                        Driver.Connect(instrument.HardwareResource, OutputChannel);
 
                         IsConnected = true;
                     }

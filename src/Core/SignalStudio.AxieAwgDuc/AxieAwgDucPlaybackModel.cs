@@ -515,16 +515,14 @@ namespace SignalStudio.Hardware.Playback
         /// <returns>Option.</returns>
         public override string GetExtOptions()
         {
-            var instrument = this.SubModels().ToArray()[0].Driver;
+            var instrument = this.AxieAwgDucModel.Driver;
 
             if (!instrument.HardwareResource.Connected)
             {
                 instrument.HardwareResource.UpdateConnection(instrument);
             }
 
-            string option = instrument.HardwareResource.ExtOptions;
-
-            return option;
+            return instrument.HardwareResource.ExtOptions;
         }
 
         /// <summary>
@@ -535,12 +533,9 @@ namespace SignalStudio.Hardware.Playback
         /// <returns>The error message.</returns>
         public override string CheckError(CaptureModel capture)
         {
-            string errorMessage = string.Empty;
-
             if (this.Frequency != capture.Frequency)
             {
-                errorMessage = PlaybackModel.ErrorLevel.Warning.ToString() + "! Carrier frequency of AWG output is different from frquency of signal analyzer, which will cause DPD failure!";
-                return errorMessage;
+                return PlaybackModel.ErrorLevel.Warning.ToString() + "! Carrier frequency of AWG output is different from frquency of signal analyzer, which will cause DPD failure!";
             }
             else
             {
