@@ -15,24 +15,30 @@ namespace SignalStudio.Tests
         public void DownloadsIqArrayAndPlaysIt()
         {
             CultureInfo culture = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-            CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator = ",";
-            CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator = ".";
-            using (Bench bench = new Bench())
+            try
             {
-                bench.Model.OversamplingRatio = 20;
-                bench.Playback.Couple(bench.Model.OversamplingRatioSetting);
-                bench.Model.CarrierFrequency = 100000000.5;
+                CultureInfo.CurrentCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+                CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator = ",";
+                CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator = ".";
+                using (Bench bench = new Bench())
+                {
+                    bench.Model.OversamplingRatio = 20;
+                    bench.Playback.Couple(bench.Model.OversamplingRatioSetting);
+                    bench.Model.CarrierFrequency = 100000000.5;
 
-                Assert.True(bench.Playback.Download(Bench.Tone(200), "ArrayTone"));
-                Assert.Equal("100000000.5,0", bench.Instrument.Execute(":CARR1:FREQ?"));
-                Assert.Equal(100000000.5, ((AxieAwgDuc)bench.Model.Driver).CarrierFrequency);
+                    Assert.True(bench.Playback.Download(Bench.Tone(200), "ArrayTone"));
+                    Assert.Equal("100000000.5,0", bench.Instrument.Execute(":CARR1:FREQ?"));
+                    Assert.Equal(100000000.5, ((AxieAwgDuc)bench.Model.Driver).CarrierFrequency);
+
+                    Assert.Contains("\"ArrayTone.bin,,16000\"", bench.Instrument.Execute("MMEM:CAT?"));
+                    Assert.Equal("1,4000", bench.Instrument.Execute("TRAC1:CAT?"));
+                    Assert.Equal("1", bench.Instrument.Execute("STAT:OPER:RUN:COND?"));
+                    Assert.Equal("300000000", bench.Instrument.Execute(":FREQ:RAST?"));
+                }
+            }
+            finally
+            {
                 CultureInfo.CurrentCulture = culture;
-
-                Assert.Contains("\"ArrayTone.bin,,16000\"", bench.Instrument.Execute("MMEM:CAT?"));
-                Assert.Equal("1,4000", bench.Instrument.Execute("TRAC1:CAT?"));
-                Assert.Equal("1", bench.Instrument.Execute("STAT:OPER:RUN:COND?"));
-                Assert.Equal("300000000", bench.Instrument.Execute(":FREQ:RAST?"));
             }
         }
 
